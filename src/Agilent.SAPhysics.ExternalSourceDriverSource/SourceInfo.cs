@@ -111,12 +111,8 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 {
                     Ivi.Visa.Interop.IVisaSession autoVisaSession = null;
 
-                    Ivi.Visa.Interop.ResourceManager rm =
-                        (Ivi.Visa.Interop.ResourceManager)Activator.CreateInstance(
-                        Type.GetTypeFromCLSID(new Guid("DB8CBF1C-D6D3-11D4-AA51-00A024EE30BD")));
-                    Ivi.Visa.Interop.FormattedIO488 myFormattedIO488 = (Ivi.Visa.Interop.FormattedIO488)
-                        Activator.CreateInstance(Type.GetTypeFromCLSID(
-                        new Guid("DB8CBF1D-D6D3-11D4-AA51-00A024EE30BD")));
+                    Ivi.Visa.Interop.ResourceManager rm = new Ivi.Visa.Interop.ResourceManager();
+                    Ivi.Visa.Interop.FormattedIO488 myFormattedIO488 = new Ivi.Visa.Interop.FormattedIO488();
 
                     try
                     {
@@ -255,11 +251,8 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
             string[] idn = { "" };
             int numInstr = 0;
 
-            rm = (Ivi.Visa.Interop.ResourceManager)Activator.CreateInstance(
-                        Type.GetTypeFromCLSID(new Guid("DB8CBF1C-D6D3-11D4-AA51-00A024EE30BD")));
-            myFormattedIO488 = (Ivi.Visa.Interop.FormattedIO488)
-                Activator.CreateInstance(Type.GetTypeFromCLSID(
-                    new Guid("DB8CBF1D-D6D3-11D4-AA51-00A024EE30BD")));
+            rm = new Ivi.Visa.Interop.ResourceManager();
+            myFormattedIO488 = new Ivi.Visa.Interop.FormattedIO488();
 
             try
             {
@@ -327,7 +320,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                         switch (hardwareInterfaceType)
                         {
                             case (short)Ivi.Visa.Interop.HardwareInterfaceType.INTF_GPIB:
-                                visaInterface = VisaInterfaceType.NI_ASRL;
+                                visaInterface = VisaInterfaceType.NI_GPIB;
                                 break;
                             case (short)Ivi.Visa.Interop.HardwareInterfaceType.INTF_TCPIP:
                                 visaInterface = VisaInterfaceType.NI_TCPIP;

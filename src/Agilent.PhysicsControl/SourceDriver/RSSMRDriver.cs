@@ -6,8 +6,6 @@ using System.Threading;
 using Agilent.Physics;
 using Agilent.Physics.Timing;
 using Agilent.SAPhysics.SourceControl;
-using CommBase;
-using ControlDriver;
 using Ivi.Visa.Interop;
 
 namespace Agilent.SAPhysics.ExternalSourceDriver
@@ -34,17 +32,17 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
             try
             {
                 m_SourceDIO.WriteString( "freq? min", true );
-                m_SourceCapability.FrequencyMinimum = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
+                m_SourceCapability.FrequencyMinimum = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
 
                 m_SourceDIO.WriteString( "freq? max", true );
-                m_SourceCapability.FrequencyMaximum = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
+                m_SourceCapability.FrequencyMaximum = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
                 CheckSourceErrorsThrowException( "SourceCapability reading source max frequency" );
 
                 m_SourceDIO.WriteString( "pow? min", true );
-                m_SourceCapability.AmplitudeMinimum = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
+                m_SourceCapability.AmplitudeMinimum = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
 
                 m_SourceDIO.WriteString( "pow? max", true );
-                m_SourceCapability.AmplitudeMaximum = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
+                m_SourceCapability.AmplitudeMaximum = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
                 CheckSourceErrorsThrowException( "SourceCapability reading source max amplitude" );
             }
             catch ( Exception e )
@@ -121,9 +119,9 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 if ( checkSetup )
                 {
                     m_SourceDIO.WriteString( "FREQ?", true );
-                    m_ActualCwData.Frequency = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
+                    m_ActualCwData.Frequency = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
                     m_SourceDIO.WriteString( "POW?", true );
-                    m_ActualCwData.Amplitude = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
+                    m_ActualCwData.Amplitude = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
                 }
             }
             catch ( Exception e )
@@ -180,28 +178,28 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                     if ( m_SetupStepSweepData.FrequencyStart == m_SetupStepSweepData.FrequencyStop )
                     {
                         m_SourceDIO.WriteString( "FREQ?", true );
-                        m_ActualStepSweepData.FrequencyStart = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true ); ;
+                        m_ActualStepSweepData.FrequencyStart = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true ); ;
                         m_ActualStepSweepData.FrequencyStop = m_ActualStepSweepData.FrequencyStart;
                     }
                     else
                     {
                         m_SourceDIO.WriteString( "FREQ:START?", true );
-                        m_ActualStepSweepData.FrequencyStart = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true ); ;
+                        m_ActualStepSweepData.FrequencyStart = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true ); ;
                         m_SourceDIO.WriteString( "FREQ:STOP?", true );
-                        m_ActualStepSweepData.FrequencyStop = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true ); ;
+                        m_ActualStepSweepData.FrequencyStop = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true ); ;
                     }
                     if ( m_SetupStepSweepData.AmplitudeStart == m_SetupStepSweepData.AmplitudeStop )
                     {
                         m_SourceDIO.WriteString( "POW?", true );
-                        m_ActualStepSweepData.AmplitudeStart = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
+                        m_ActualStepSweepData.AmplitudeStart = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
                         m_ActualStepSweepData.AmplitudeStop = m_ActualStepSweepData.AmplitudeStart;
                     }
                     else
                     {
                         m_SourceDIO.WriteString( "POW:START?", true );
-                        m_ActualStepSweepData.AmplitudeStart = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
+                        m_ActualStepSweepData.AmplitudeStart = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
                         m_SourceDIO.WriteString( "POW:STOP?", true );
-                        m_ActualStepSweepData.AmplitudeStop = m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
+                        m_ActualStepSweepData.AmplitudeStop = (double)m_SourceDIO.ReadNumber( IEEEASCIIType.ASCIIType_R8, true );
                     }
                 }
             }

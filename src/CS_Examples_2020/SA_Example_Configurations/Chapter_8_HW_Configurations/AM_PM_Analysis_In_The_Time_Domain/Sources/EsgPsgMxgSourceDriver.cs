@@ -113,12 +113,12 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         /// </returns>
         public override SetupCwData SetupCw(SetupCwData setupCwData, bool forceSetup, bool checkSetup)
         {
-            if ((m_SourceSetupType == SourceSetupType.CwSetup) && (!forceSetup) &&
+            if ((m_SourceSetupType == SourceSetupType.Cw) && (!forceSetup) &&
                 (m_SetupCwData == setupCwData) && (!setupCwData.Preset))
             {
                 return (SetupCwData)m_SetupCwData.Clone();
             }
-            m_SourceSetupType = SourceSetupType.CwSetup;
+            m_SourceSetupType = SourceSetupType.Cw;
             m_SetupCwData = (SetupCwData)setupCwData.Clone();
 
             try

@@ -1,0 +1,13 @@
+namespace Ivi.Visa.Interop
+{
+    using System.Runtime.InteropServices;
+
+    [ComImport()]
+    [Guid("DB8CBF02-D6D3-11D4-AA51-00A024EE30BD")]
+    [TypeIdentifier()]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IResourceManager
+    {
+    }
+
+}
