@@ -292,7 +292,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         public void MechAttenSetup()
         {
             m_SourceDIO.WriteString( "POW:ATT:AUTO 1",true );
-            double apdif = m_SetupStepSweepData.AmplitudeStop - m_SetupStepSweepData.AmplitudeStart;
+            double apdif = ( m_SetupStepSweepData?.AmplitudeStop - m_SetupStepSweepData?.AmplitudeStart ) ?? 0.0;
             double apdifabs = Math.Abs( apdif );
             if( m_MechAttenHoldThreshold > 0.0 && apdifabs != 0.0 
                 && !BaseSourceDriver.NeedMechAttenWarning(m_MechAttenHoldThreshold,m_SetupStepSweepData.AmplitudeStart,m_SetupStepSweepData.AmplitudeStop) ) 
@@ -378,7 +378,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 CheckSourceErrorsThrowException( "Errors after retrace" );
 
                 WaitForSettled();
-                if ( m_SetupStepSweepData.TriggerSource != SourceTriggerSource.Single )
+                if ( ( m_SourceSetupType == SourceSetupType.ListSweep ? m_SetupListSweepData.TriggerSource : m_SetupStepSweepData.TriggerSource ) != SourceTriggerSource.Single )
                 {
                     if ( m_SupportsSuppressStatus )
                     {

@@ -56,6 +56,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         /// <returns>copy of the stored CW setup</returns>
         public override SetupCwData SetupCw(SetupCwData setupCwData, bool forceSetup, bool checkSetup)
         {
+            m_SetupCwData = setupCwData;
             return m_SetupCwData.Clone() as SetupCwData;
         }
 
@@ -68,6 +69,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         /// <returns>copy of the stored step sweep setup</returns>
         public override SetupStepSweepData SetupStepSweep(SetupStepSweepData setupStepSweepData, bool forceSetup, bool checkSetup)
         {
+            m_SetupStepSweepData = setupStepSweepData;
             return m_SetupStepSweepData.Clone() as SetupStepSweepData;
         }
 
@@ -80,6 +82,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         /// <returns>copy of the stored list sweep setup</returns>
         public override SetupListSweepData SetupListSweep(SetupListSweepData setupListSweepData, bool forceSetup, bool checkSetup)
         {
+            m_SetupListSweepData = setupListSweepData;
             return m_SetupListSweepData.Clone() as SetupListSweepData;
         }
 

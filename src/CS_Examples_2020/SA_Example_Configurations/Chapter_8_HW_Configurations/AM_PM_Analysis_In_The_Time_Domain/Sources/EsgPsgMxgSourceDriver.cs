@@ -392,7 +392,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         {
             m_SourceDIO.WriteString("POW:ATT:AUTO 1");
 
-            double ampDiff = m_SetupStepSweepData.AmplitudeStop - m_SetupStepSweepData.AmplitudeStart;
+            double ampDiff = (m_SetupStepSweepData?.AmplitudeStop - m_SetupStepSweepData?.AmplitudeStart) ?? 0;
             double absAmpDiff = Math.Abs(ampDiff);
 
             if ((m_MechAttenHoldThreshold > 0)
@@ -574,7 +574,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 CheckSourceErrorsThrowException("Errors after retrace");
                 WaitForSettled(true);
 
-                if (m_SetupStepSweepData.TriggerSource != SourceTriggerSource.Bus)
+                if ((m_SourceSetupType == SourceSetupType.ListSweep ? m_SetupListSweepData.TriggerSource : m_SetupStepSweepData.TriggerSource) != SourceTriggerSource.Bus)
                 {
                     if (m_SupportsSuppressStatus)
                     {
