@@ -1,3 +1,5 @@
+using System;
+
 namespace Agilent.SAPhysics.ExternalSourceDriver
 {
     /// <summary>
@@ -8,6 +10,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
     /// <summary>
     /// An approved source: its identity and, once found, where it is and what options it has
     /// </summary>
+    [Serializable]
     public class CompatibleSource
     {
         #region Member variables

@@ -4,6 +4,7 @@ using System.Runtime.Serialization;
 namespace Agilent.SAPhysics.ExternalSourceDriver
 {
     [Serializable()] 
+    [KnownType(typeof(CompatibleSource))]
     public class SourceCapability : ISerializable 
     {
         protected CompatibleSource m_compatibleSource;
@@ -126,13 +127,43 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         public SourceCapability(SerializationInfo info, StreamingContext context) 
         {
             //Get from serialization
+            m_compatibleSource = (CompatibleSource)info.GetValue("SourceCapability+m_compatibleSource", typeof(CompatibleSource));
             m_FrequencyMinimum = info.GetDouble("SourceCapability+m_FrequencyMinimum");
+            m_FrequencyMaximum = info.GetDouble("SourceCapability+m_FrequencyMaximum");
+            m_FrequencyResolution = info.GetDouble("SourceCapability+m_FrequencyResolution");
+            m_AmplitudeMinimum = info.GetDouble("SourceCapability+m_AmplitudeMinimum");
+            m_AmplitudeMaximum = info.GetDouble("SourceCapability+m_AmplitudeMaximum");
+            m_AmplitudeResolution = info.GetDouble("SourceCapability+m_AmplitudeResolution");
+            m_StepSweepCapable = info.GetBoolean("SourceCapability+m_StepSweepCapable");
+            m_StepSweepPointsMaximum = info.GetInt32("SourceCapability+m_StepSweepPointsMaximum");
+            m_SweepReverseCapable = info.GetBoolean("SourceCapability+m_SweepReverseCapable");
+            m_StepSweepLogCapable = info.GetBoolean("SourceCapability+m_StepSweepLogCapable");
+            m_ListSweepCapable = info.GetBoolean("SourceCapability+m_ListSweepCapable");
+            m_ListSweepPointsMaximum = info.GetInt32("SourceCapability+m_ListSweepPointsMaximum");
+            m_BusTriggerCapable = info.GetBoolean("SourceCapability+m_BusTriggerCapable");
+            m_ExtTriggerCapable = info.GetBoolean("SourceCapability+m_ExtTriggerCapable");
+            m_SourceOptions = info.GetString("SourceCapability+m_SourceOptions");
         }
 
         // The method is called on serialization.
         public void GetObjectData(SerializationInfo info, StreamingContext context)
         {
+            info.AddValue("SourceCapability+m_compatibleSource", this.m_compatibleSource);
             info.AddValue("SourceCapability+m_FrequencyMinimum", this.m_FrequencyMinimum);
+            info.AddValue("SourceCapability+m_FrequencyMaximum", this.m_FrequencyMaximum);
+            info.AddValue("SourceCapability+m_FrequencyResolution", this.m_FrequencyResolution);
+            info.AddValue("SourceCapability+m_AmplitudeMinimum", this.m_AmplitudeMinimum);
+            info.AddValue("SourceCapability+m_AmplitudeMaximum", this.m_AmplitudeMaximum);
+            info.AddValue("SourceCapability+m_AmplitudeResolution", this.m_AmplitudeResolution);
+            info.AddValue("SourceCapability+m_StepSweepCapable", this.m_StepSweepCapable);
+            info.AddValue("SourceCapability+m_StepSweepPointsMaximum", this.m_StepSweepPointsMaximum);
+            info.AddValue("SourceCapability+m_SweepReverseCapable", this.m_SweepReverseCapable);
+            info.AddValue("SourceCapability+m_StepSweepLogCapable", this.m_StepSweepLogCapable);
+            info.AddValue("SourceCapability+m_ListSweepCapable", this.m_ListSweepCapable);
+            info.AddValue("SourceCapability+m_ListSweepPointsMaximum", this.m_ListSweepPointsMaximum);
+            info.AddValue("SourceCapability+m_BusTriggerCapable", this.m_BusTriggerCapable);
+            info.AddValue("SourceCapability+m_ExtTriggerCapable", this.m_ExtTriggerCapable);
+            info.AddValue("SourceCapability+m_SourceOptions", this.m_SourceOptions);
         }        
     }
 }

@@ -29,11 +29,12 @@ namespace Ivi.Visa.Interop
         }
 
         /// <summary>
-        /// Reads the next reply as a double
+        /// Reads the next reply as a boxed Int32 for ASCIIType_I4, else as a boxed double
         /// </summary>
         public object ReadNumber(IEEEASCIIType type = IEEEASCIIType.ASCIIType_Any, bool flushToEND = true)
         {
-            return double.Parse(ReadString(), NumberStyles.Float, CultureInfo.InvariantCulture);
+            double number = double.Parse(ReadString(), NumberStyles.Float, CultureInfo.InvariantCulture);
+            return type == IEEEASCIIType.ASCIIType_I4 ? (object)(int)number : number;
         }
 
         /// <summary>

@@ -229,6 +229,11 @@ namespace Ivi.Visa.Interop
         {
             int limit = LimitIndex(header);
             string[] values = argument.Split(',').Select(value => value.Trim()).ToArray();
+            if (values.Length > 1 && !header.StartsWith("LIST:"))
+            {
+                QueueError(-108, "Parameter not allowed", 0x20);
+                return;
+            }
             for (int i = 0; i < values.Length; i++)
             {
                 double number;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Agilent.SAPhysics.ExternalSourceDriver;
 using Agilent.SAPhysics.SourceControl;
@@ -14,6 +15,7 @@ namespace ExternalSourceDriver.Tests
     {
         private const string Mxg = "GPIB0::19::INSTR";                          // Agilent N5182A, UNZ among its options
         private const string Exg = "TCPIP0::127.0.0.1::inst0::INSTR";           // Keysight N5172B, no UNZ
+        private const string MxgAtten = "GPIB0::20::INSTR";                     // Agilent N5183A, holds its attenuator for spans under 25 dB
         private const string Smr = "GPIB0::28::INSTR";                          // Rohde&Schwarz SMR40, from 10 MHz with B11
         private const string UsbMxg = "USB0::0x2A8D::0x5818::MY55060789::INSTR"; // Keysight N5181B, up to 3 GHz
 
@@ -59,6 +61,21 @@ namespace ExternalSourceDriver.Tests
                 Query(address, "FREQ 3e9");
                 driver.SetupCw((SetupCwData)request.Clone(), false, true);
                 Assert.Equal("3000000000", Query(address, "FREQ?"));
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void SetupCw_AfterStepSweep_SetsFixedFrequencyAndPower(bool preset)
+        {
+            using (EsgPsgMxgSourceDriver driver = new EsgPsgMxgSourceDriver(Reset(Mxg)))
+            {
+                driver.SetupStepSweep(new SetupStepSweepData() { FrequencyStart = 1e9, FrequencyStop = 2e9, AmplitudeStart = -20, AmplitudeStop = -10,
+                    NumberPoints = 11, TriggerSource = SourceTriggerSource.Bus }, false, false);
+                driver.SetupCw(new SetupCwData() { Frequency = 2.5e9, Amplitude = -12.5, Preset = preset }, false, false);
+
+                Assert.Equal("CW FIX 2500000000", Query(Mxg, "FREQ:MODE?") + " " + Query(Mxg, "POW:MODE?") + " " + Query(Mxg, "FREQ?"));
             }
         }
 
@@ -113,6 +130,10 @@ namespace ExternalSourceDriver.Tests
                 driver.PointTriggerSource();
                 driver.Retrace();
                 Assert.Equal(-1, driver.CurrentPoint);
+
+                driver.SetupStepSweep(new SetupStepSweepData() { FrequencyStart = 2.5e9, FrequencyStop = 2.5e9, NumberPoints = 1,
+                    TriggerSource = SourceTriggerSource.Single }, false, false);
+                Assert.Equal("0", Query(Smr, "SWE:FREQ:STEP?"));
             }
         }
 
@@ -131,6 +152,52 @@ namespace ExternalSourceDriver.Tests
                 Assert.Equal(request.Amplitude, actual.Amplitude);
                 Assert.Equal("1000000000,1500000000,2000000000", Query(address, "LIST:FREQ?"));
                 Assert.Equal(request, driver.SetupListSweep((SetupListSweepData)request.Clone(), false, true));
+            }
+        }
+
+        [Fact]
+        public void SetupListSweep_AfterStepSweep_HoldsAttenuatorForTheList()
+        {
+            using (EsgPsgMxgSourceDriver driver = new EsgPsgMxgSourceDriver(Reset(MxgAtten)))
+            {
+                driver.SetupStepSweep(new SetupStepSweepData() { FrequencyStart = 1e9, FrequencyStop = 2e9, AmplitudeStart = -20, AmplitudeStop = -10,
+                    NumberPoints = 11, TriggerSource = SourceTriggerSource.Bus }, false, false);
+                Assert.Equal("1000000000 -15 0", Query(MxgAtten, "FREQ?") + " " + Query(MxgAtten, "POW?") + " " + Query(MxgAtten, "POW:ATT:AUTO?"));
+
+                driver.SetupListSweep(new SetupListSweepData() { Frequency = new[] { 3e9, 3.5e9, 4e9 }, Amplitude = new[] { -30.0, -40.0, -35.0 },
+                    TriggerSource = SourceTriggerSource.Bus }, false, false);
+                Assert.Equal("3000000000 -35 0", Query(MxgAtten, "FREQ?") + " " + Query(MxgAtten, "POW?") + " " + Query(MxgAtten, "POW:ATT:AUTO?"));
+            }
+        }
+
+        [Theory]
+        [InlineData(MxgAtten, 0.00045 + 0.0045, true)]
+        [InlineData(Smr, 0.008, false)]
+        public void DecimalCommaCulture_DriverTableAndSetupsUseInvariantNumbers(string address, double settleTimePerPointSecs, bool mechAttenWarning)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                using (BaseSourceDriver driver = CreateDriver(Reset(address)))
+                {
+                    Assert.Equal(settleTimePerPointSecs, driver.GetSettleTimePerPointSecs(SourceTriggerSource.Bus), 10);
+                    Assert.Equal(settleTimePerPointSecs, BaseSourceDriver.PreviewSettleTimePerPointSecs(driver.SourceInfo, SourceTriggerSource.Bus), 10);
+                    Assert.Equal(mechAttenWarning, BaseSourceDriver.PreviewMechAttenWarning(driver.SourceInfo, 0, -30));
+
+                    SetupCwData cw = new SetupCwData() { Frequency = 2.5e9, Amplitude = -12.5 };
+                    Assert.Equal(cw, driver.SetupCw(cw, false, true));
+                    SetupStepSweepData stepSweep = new SetupStepSweepData() { FrequencyStart = 1e9, FrequencyStop = 2e9, AmplitudeStart = -20.5,
+                        AmplitudeStop = -10.5, NumberPoints = 7, TriggerSource = SourceTriggerSource.Bus };
+                    Assert.Equal(stepSweep, driver.SetupStepSweep(stepSweep, false, false));
+                    SetupListSweepData listSweep = new SetupListSweepData() { Frequency = new[] { 1e9, 1.5e9 }, Amplitude = new[] { -10.5, -15.0 },
+                        TriggerSource = SourceTriggerSource.Bus };
+                    Assert.Equal(listSweep, driver.SetupListSweep(listSweep, false, true));
+                }
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
             }
         }
 

@@ -62,11 +62,11 @@ namespace ExternalSourceDriver.Tests
         {
             CompatibleSource[] sources = SourceInfoUtility.ScanSources;
 
-            Assert.Equal(new[] { "N5172B", "N5181B", "N5182A", "SMR40" }, sources.Select(source => source.Model).OrderBy(model => model));
+            Assert.Equal(new[] { "N5172B", "N5181B", "N5182A", "N5183A", "SMR40" }, sources.Select(source => source.Model).OrderBy(model => model));
             CompatibleSource mxg = sources.Single(source => source.Model == "N5182A");
             Assert.Equal("GPIB0::19::INSTR|MY47070123|UNZ,UNT,1EA,506,651,652,654|NI_GPIB",
                 string.Join("|", mxg.VisaAddress, mxg.SerialNumber, mxg.Options, string.Join(",", mxg.VisaInterfaceTypes)));
-            Assert.Equal(new[] { "N5182A", "SMR40" }, SourceInfoUtility.ScanGpibSources().Select(source => source.Model).OrderBy(model => model));
+            Assert.Equal(new[] { "N5182A", "N5183A", "SMR40" }, SourceInfoUtility.ScanGpibSources().Select(source => source.Model).OrderBy(model => model));
             CompatibleSource lan = Assert.Single(SourceInfoUtility.ScanLanSources());
             Assert.Equal("N5172B TCPIP0::127.0.0.1::inst0::INSTR MY53050456 NI_TCPIP", string.Join(" ", lan.Model, lan.VisaAddress, lan.SerialNumber, lan.VisaInterfaceTypes[0]));
             Assert.Equal("N5181B", Assert.Single(SourceInfoUtility.ScanUSBSources()).Model);
@@ -110,21 +110,34 @@ namespace ExternalSourceDriver.Tests
         }
 
         [Fact]
-        public void SourceCapability_ThroughDataContractSerializer_KeepsFrequencyMinimum()
+        public void SourceCapability_ThroughDataContractSerializer_KeepsEveryField()
         {
+            SourceCapability capability = SourceInfoUtility.GetSourceCapability(Source("N5183A", "UNZ,1EA"));
+            capability.SourceOptions = "UNZ,1EA";
             DataContractSerializer serializer = new DataContractSerializer(typeof(SourceCapability));
             using (MemoryStream stream = new MemoryStream())
             {
-                serializer.WriteObject(stream, new SourceCapability() { FrequencyMinimum = 9e3, FrequencyMaximum = 6e9 });
+                serializer.WriteObject(stream, capability);
                 stream.Position = 0;
+                SourceCapability read = (SourceCapability)serializer.ReadObject(stream);
 
-                Assert.Equal(9e3, ((SourceCapability)serializer.ReadObject(stream)).FrequencyMinimum);
+                Assert.Equal(Describe(capability), Describe(read));
+                Assert.Equal("N5183A GPIB0::1::INSTR MY00000001 UNZ,1EA NI_GPIB", string.Join(" ", read.CompatibleSource.Model, read.CompatibleSource.VisaAddress,
+                    read.CompatibleSource.SerialNumber, read.CompatibleSource.Options, read.CompatibleSource.VisaInterfaceTypes[0]));
             }
         }
 
         private static CompatibleSource Source(string model, string options)
         {
             return new CompatibleSource("Agilent Technologies", model, "MXG", new[] { VisaInterfaceType.NI_GPIB }, "GPIB0::1::INSTR", "MY00000001", options);
+        }
+
+        private static string Describe(SourceCapability capability)
+        {
+            return string.Join("|", capability.FrequencyMinimum, capability.FrequencyMaximum, capability.FrequencyResolution, capability.AmplitudeMinimum,
+                capability.AmplitudeMaximum, capability.AmplitudeResolution, capability.StepSweepCapable, capability.StepSweepPointsMaximum, capability.SweepReverseCapable,
+                capability.StepSweepLogCapable, capability.ListSweepCapable, capability.ListSweepPointsMaximum, capability.BusTriggerCapable, capability.ExtTriggerCapable,
+                capability.SourceOptions);
         }
 
         private static string Describe(SourceInfo source)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -107,10 +108,10 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
             try
             {
                 SourceInit( m_SetupCwData.Preset );
-                m_SourceDIO.WriteString( "FREQ  " + m_SetupCwData.Frequency, true );
+                m_SourceDIO.WriteString( "FREQ  " + m_SetupCwData.Frequency.ToString( CultureInfo.InvariantCulture ), true );
                 CheckSourceErrorsThrowException( "CW Setup setting frequency" );
 
-                m_SourceDIO.WriteString( "POW  " + m_SetupCwData.Amplitude, true );
+                m_SourceDIO.WriteString( "POW  " + m_SetupCwData.Amplitude.ToString( CultureInfo.InvariantCulture ), true );
                 CheckSourceErrorsThrowException( "CW Setup setting amplitude" );
 
                 RFOutputOn( m_SetupCwData.RfOutputOn );
@@ -158,12 +159,12 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 m_SourceDIO.WriteString( ":SOURce:SWEep:MODE STEP", true );
                 CheckSourceErrorsThrowException( "Step Sweep Setup setting list type step" );
 
-                m_SourceDIO.WriteString( "FREQ:START " + m_SetupStepSweepData.FrequencyStart, true );
-                m_SourceDIO.WriteString( "FREQ:STOP " + m_SetupStepSweepData.FrequencyStop, true );
+                m_SourceDIO.WriteString( "FREQ:START " + m_SetupStepSweepData.FrequencyStart.ToString( CultureInfo.InvariantCulture ), true );
+                m_SourceDIO.WriteString( "FREQ:STOP " + m_SetupStepSweepData.FrequencyStop.ToString( CultureInfo.InvariantCulture ), true );
                 CheckSourceErrorsThrowException( "Step Sweep Setup setting start and stop frequencies" );
 
-                double frequencyStep = ( m_SetupStepSweepData.FrequencyStop - m_SetupStepSweepData.FrequencyStart ) / ( m_SetupStepSweepData.NumberPoints - 1 );
-                m_SourceDIO.WriteString( ":SOUR:SWEEP:FREQ:STEP " + frequencyStep, true );
+                double frequencyStep = ( m_SetupStepSweepData.FrequencyStop - m_SetupStepSweepData.FrequencyStart ) / Math.Max( m_SetupStepSweepData.NumberPoints - 1, 1 );
+                m_SourceDIO.WriteString( ":SOUR:SWEEP:FREQ:STEP " + frequencyStep.ToString( CultureInfo.InvariantCulture ), true );
                 CheckSourceErrorsThrowException( "Step Sweep Setup setting number of points" );
                 SetupTriggering(
                         m_SetupStepSweepData.TriggerSource,
@@ -244,7 +245,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 string freqString = string.Empty;
                 for ( int ii=0; ii < m_SetupListSweepData.Frequency.Length; ii++ )
                 {
-                    freqString += m_SetupListSweepData.Frequency[ii].ToString();
+                    freqString += m_SetupListSweepData.Frequency[ii].ToString( CultureInfo.InvariantCulture );
                     if ( ii < m_SetupListSweepData.Frequency.Length - 1 ) { freqString += ","; }
                 }
                 m_SourceDIO.WriteString( "LIST:FREQ " + freqString, true );
@@ -254,7 +255,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 string powerString = string.Empty;
                 for ( int ii = 0; ii < m_SetupListSweepData.Amplitude.Length; ii++ )
                 {
-                    powerString += m_SetupListSweepData.Amplitude[ii].ToString();
+                    powerString += m_SetupListSweepData.Amplitude[ii].ToString( CultureInfo.InvariantCulture );
                     if ( ii < m_SetupListSweepData.Amplitude.Length - 1 ) { powerString += ","; }
                 }
                 m_SourceDIO.WriteString( "LIST:POW " + powerString, true );
@@ -292,14 +293,18 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         public void MechAttenSetup()
         {
             m_SourceDIO.WriteString( "POW:ATT:AUTO 1",true );
-            double apdif = ( m_SetupStepSweepData?.AmplitudeStop - m_SetupStepSweepData?.AmplitudeStart ) ?? 0.0;
+            // a list sweep holds for the range of its amplitudes at its first frequency
+            bool listsweep = m_SourceSetupType == SourceSetupType.ListSweep;
+            double apstart = listsweep ? m_SetupListSweepData.Amplitude.Min() : m_SetupStepSweepData?.AmplitudeStart ?? 0.0;
+            double apstop = listsweep ? m_SetupListSweepData.Amplitude.Max() : m_SetupStepSweepData?.AmplitudeStop ?? 0.0;
+            double apdif = apstop - apstart;
             double apdifabs = Math.Abs( apdif );
             if( m_MechAttenHoldThreshold > 0.0 && apdifabs != 0.0 
-                && !BaseSourceDriver.NeedMechAttenWarning(m_MechAttenHoldThreshold,m_SetupStepSweepData.AmplitudeStart,m_SetupStepSweepData.AmplitudeStop) ) 
+                && !BaseSourceDriver.NeedMechAttenWarning(m_MechAttenHoldThreshold,apstart,apstop) ) 
             {
-                double holdpower = ( apdif / 2.0 ) + m_SetupStepSweepData.AmplitudeStart;
-                m_SourceDIO.WriteString( "FREQ " + m_SetupStepSweepData.FrequencyStart, true );
-                m_SourceDIO.WriteString( "POW " + holdpower, true );
+                double holdpower = ( apdif / 2.0 ) + apstart;
+                m_SourceDIO.WriteString( "FREQ " + ( listsweep ? m_SetupListSweepData.Frequency[0] : m_SetupStepSweepData.FrequencyStart ).ToString( CultureInfo.InvariantCulture ), true );
+                m_SourceDIO.WriteString( "POW " + holdpower.ToString( CultureInfo.InvariantCulture ), true );
                 m_SourceDIO.WriteString( "FREQ:MODE LIST",true );
                 m_SourceDIO.WriteString( "POW:MODE LIST",true );
                 m_SourceDIO.WriteString( "POW:ATT:AUTO 0",true );

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Agilent.Physics;
 using Ivi.Visa.Interop;
 using Agilent.SAPhysics.SourceControl;
@@ -343,9 +344,9 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
 					m_RetraceTSW		=	Boolean.Parse(parameters[3]);
 					m_RetraceTSWError	=	Boolean.Parse(parameters[4]);
 					m_UseStatusReg		=	Boolean.Parse(parameters[5]);
-					m_EXTSettleTimePerPointSecs	= Double.Parse(parameters[6]);
-					m_SWSettleTimePerPointSecs	= Double.Parse(parameters[7]);
-					m_MechAttenHoldThreshold	= Double.Parse(parameters[8]);
+					m_EXTSettleTimePerPointSecs	= Double.Parse(parameters[6], CultureInfo.InvariantCulture);
+					m_SWSettleTimePerPointSecs	= Double.Parse(parameters[7], CultureInfo.InvariantCulture);
+					m_MechAttenHoldThreshold	= Double.Parse(parameters[8], CultureInfo.InvariantCulture);
 					m_SupportsSuppressStatus	= Boolean.Parse(parameters[9]);
                     m_SupportsNoPreset          = Boolean.Parse(parameters[10]);
 
@@ -378,11 +379,11 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
 				{
 					if (triggerSource==SourceTriggerSource.None)
 					{
-						settleTimePerPointSecs =  Double.Parse(parameters[7]);
+						settleTimePerPointSecs =  Double.Parse(parameters[7], CultureInfo.InvariantCulture);
 					}
 					else
 					{
-						settleTimePerPointSecs =  Double.Parse(parameters[6]);
+						settleTimePerPointSecs =  Double.Parse(parameters[6], CultureInfo.InvariantCulture);
 					}
 
 					// Add a fudge factor of 4.5ms if the source has software suppress status time, and no UNZ option
@@ -408,7 +409,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
 
 				if (parameters[0]==sourceInfo.Model)
 				{
-					mechAttenHoldThreshold =  Double.Parse(parameters[8]);
+					mechAttenHoldThreshold =  Double.Parse(parameters[8], CultureInfo.InvariantCulture);
 					break;
 				}
 			}

@@ -3,6 +3,7 @@ using Agilent.SAPhysics.SourceControl;
 using Ivi.Visa.Interop;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Agilent.Physics;
@@ -125,10 +126,10 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
             {
                 SourceInit(m_SetupCwData.Preset, m_SetupCwData.RfOutputOn);
 
-                m_SourceDIO.WriteString(@"FREQ  " + m_SetupCwData.Frequency);
+                m_SourceDIO.WriteString(@"FREQ  " + m_SetupCwData.Frequency.ToString(CultureInfo.InvariantCulture));
                 CheckSourceErrorsThrowException("CW Setup setting frequency");
 
-                m_SourceDIO.WriteString(@"POW  " + m_SetupCwData.Amplitude);
+                m_SourceDIO.WriteString(@"POW  " + m_SetupCwData.Amplitude.ToString(CultureInfo.InvariantCulture));
                 CheckSourceErrorsThrowException("CW Setup setting amplitude");
 
                 RFOutputOn(m_SetupCwData.RfOutputOn);
@@ -201,14 +202,14 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
 
                 // Set frequency for frequency sweep
                 m_SourceDIO.WriteString("FREQ:MODE LIST");
-                m_SourceDIO.WriteString("FREQ:START " + m_SetupStepSweepData.FrequencyStart);
-                m_SourceDIO.WriteString("FREQ:STOP " + m_SetupStepSweepData.FrequencyStop);
+                m_SourceDIO.WriteString("FREQ:START " + m_SetupStepSweepData.FrequencyStart.ToString(CultureInfo.InvariantCulture));
+                m_SourceDIO.WriteString("FREQ:STOP " + m_SetupStepSweepData.FrequencyStop.ToString(CultureInfo.InvariantCulture));
                 CheckSourceErrorsThrowException("Step Sweep Setup setting start and stop frequencies");
 
                 // Set amplitude for amplitude sweeps
                 m_SourceDIO.WriteString("POW:MODE LIST");
-                m_SourceDIO.WriteString("POW:START " + m_SetupStepSweepData.AmplitudeStart);
-                m_SourceDIO.WriteString("POW:STOP " + m_SetupStepSweepData.AmplitudeStop);
+                m_SourceDIO.WriteString("POW:START " + m_SetupStepSweepData.AmplitudeStart.ToString(CultureInfo.InvariantCulture));
+                m_SourceDIO.WriteString("POW:STOP " + m_SetupStepSweepData.AmplitudeStop.ToString(CultureInfo.InvariantCulture));
                 CheckSourceErrorsThrowException("Step Sweep Setup setting start and stop amplitudes");
 
                 // Set step points
@@ -333,7 +334,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 string str = string.Empty;
                 for (int i = 0; i < m_SetupListSweepData.Frequency.Length; i++)
                 {
-                    str += m_SetupListSweepData.Frequency[i].ToString();
+                    str += m_SetupListSweepData.Frequency[i].ToString(CultureInfo.InvariantCulture);
                     if (i < m_SetupListSweepData.Frequency.Length - 1)
                     {
                         str += @",";
@@ -347,7 +348,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 string str2 = string.Empty;
                 for (int j = 0; j < m_SetupListSweepData.Amplitude.Length; j++)
                 {
-                    str2 += m_SetupListSweepData.Amplitude[j].ToString();
+                    str2 += m_SetupListSweepData.Amplitude[j].ToString(CultureInfo.InvariantCulture);
                     if (j < m_SetupListSweepData.Amplitude.Length - 1)
                     {
                         str2 += @",";
@@ -392,17 +393,21 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         {
             m_SourceDIO.WriteString("POW:ATT:AUTO 1");
 
-            double ampDiff = (m_SetupStepSweepData?.AmplitudeStop - m_SetupStepSweepData?.AmplitudeStart) ?? 0;
+            // a list sweep holds for the range of its amplitudes at its first frequency
+            bool listSweep = m_SourceSetupType == SourceSetupType.ListSweep;
+            double ampStart = listSweep ? m_SetupListSweepData.Amplitude.Min() : m_SetupStepSweepData?.AmplitudeStart ?? 0;
+            double ampStop = listSweep ? m_SetupListSweepData.Amplitude.Max() : m_SetupStepSweepData?.AmplitudeStop ?? 0;
+            double ampDiff = ampStop - ampStart;
             double absAmpDiff = Math.Abs(ampDiff);
 
             if ((m_MechAttenHoldThreshold > 0)
                 && (absAmpDiff != 0) && (!BaseSourceDriver.NeedMechAttenWarning(m_MechAttenHoldThreshold,
-                    m_SetupStepSweepData.AmplitudeStart, m_SetupStepSweepData.AmplitudeStop)))
+                    ampStart, ampStop)))
             {
-                double amp = ampDiff / 2 + m_SetupStepSweepData.AmplitudeStart;
+                double amp = ampDiff / 2 + ampStart;
 
-                m_SourceDIO.WriteString(@"FREQ " + m_SetupStepSweepData.FrequencyStart);
-                m_SourceDIO.WriteString(@"POW " + amp);
+                m_SourceDIO.WriteString(@"FREQ " + (listSweep ? m_SetupListSweepData.Frequency[0] : m_SetupStepSweepData.FrequencyStart).ToString(CultureInfo.InvariantCulture));
+                m_SourceDIO.WriteString(@"POW " + amp.ToString(CultureInfo.InvariantCulture));
 
                 m_SourceDIO.WriteString("FREQ:MODE LIST");
                 m_SourceDIO.WriteString("POW:MODE LIST");
@@ -424,7 +429,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 if ((string.Equals(model, @"N518")) || (string.Equals(model, @"N517")))
                 {
                     m_SourceDIO.WriteString("LIST:CPOINT?");
-                    return (int)(double)m_SourceDIO.ReadNumber(IEEEASCIIType.ASCIIType_I4);
+                    return (int)m_SourceDIO.ReadNumber(IEEEASCIIType.ASCIIType_I4);
                 }
                 else
                 {
@@ -606,15 +611,17 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 m_SourceDIO.WriteString(@"OUTP:MOD OFF");
                 m_SourceDIO.WriteString(@"OUTP OFF");
                 m_SourceDIO.WriteString(@"DISP:REM 0");
+                m_SourceDIO.WriteString(@"FREQ:MODE CW");
+                m_SourceDIO.WriteString(@"POW:MODE FIX");
 
                 CheckSourceErrorsThrowException("Source Init", true);
             }
             else
             {
-                if (m_SetupStepSweepData != null)
+                if (m_SourceSetupType == SourceSetupType.StepSweep)
                 {
-                    m_SourceDIO.WriteString(@"FREQ " + m_SetupStepSweepData.FrequencyStart);
-                    m_SourceDIO.WriteString(@"POW " + m_SetupStepSweepData.AmplitudeStart);
+                    m_SourceDIO.WriteString(@"FREQ " + m_SetupStepSweepData.FrequencyStart.ToString(CultureInfo.InvariantCulture));
+                    m_SourceDIO.WriteString(@"POW " + m_SetupStepSweepData.AmplitudeStart.ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {
