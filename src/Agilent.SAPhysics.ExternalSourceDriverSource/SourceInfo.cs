@@ -78,12 +78,9 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         static SourceInfoUtility()
         {
             // read XML file into m_sourcesInfo
-            StreamReader f100TrackingConfigurationFile = new StreamReader(PhysicsPath.Instance.Path + "ApprovedSources.xml");
-            XmlAttributes attributes = new XmlAttributes();
-            XmlRootAttribute rootAttribute = new XmlRootAttribute();
-            attributes.XmlRoot = rootAttribute;
+            StreamReader approvedSourcesFile = new StreamReader(PhysicsPath.Instance.Path + "ApprovedSources.xml");
 
-            m_sourcesInfo = (SourceInfo[])XmlSerializerCache.Current.GetSerializer(typeof(SourceInfo[])).Deserialize(f100TrackingConfigurationFile);
+            m_sourcesInfo = (SourceInfo[])XmlSerializerCache.Current.GetSerializer(typeof(SourceInfo[])).Deserialize(approvedSourcesFile);
             m_simulatedHardware = RegistryAccess.Instance.GetBoolSAPhysicsRegistryValue("SimulatedHardware");
                         
             m_CompatibleSources = GetCompatibleSources(false);
@@ -248,7 +245,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
         {
             Ivi.Visa.Interop.ResourceManager rm;
             Ivi.Visa.Interop.FormattedIO488 myFormattedIO488;
-            string[] idn = { "" };
+            string[] resourceNames = { "" };
             int numInstr = 0;
 
             rm = new Ivi.Visa.Interop.ResourceManager();
@@ -256,8 +253,8 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
 
             try
             {
-                idn = rm.FindRsrc(type);
-                numInstr = idn.Length;
+                resourceNames = rm.FindRsrc(type);
+                numInstr = resourceNames.Length;
             }
             catch
             {
@@ -265,27 +262,27 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
             }
             for (int i = 0; i < numInstr; ++i)
             {
-                if (!foundSourcesHt.ContainsKey(idn[i]))
+                if (!foundSourcesHt.ContainsKey(resourceNames[i]))
                 {
                     Ivi.Visa.Interop.IVisaSession autoVisaSession = null;
                     try
                     {
-                        if (!idn[i].ToLower().Contains("localhost"))
+                        if (!resourceNames[i].ToLower().Contains("localhost"))
                         {
-                                autoVisaSession = rm.Open(idn[i], Ivi.Visa.Interop.AccessMode.NO_LOCK, 3000, "");
+                                autoVisaSession = rm.Open(resourceNames[i], Ivi.Visa.Interop.AccessMode.NO_LOCK, 3000, "");
                                 myFormattedIO488.IO = (Ivi.Visa.Interop.IMessage)autoVisaSession;
 
                                 // Each read of myFormattedIO488 returns only the next line of a source's response to *idn?.
                                 myFormattedIO488.WriteString("*idn?", true);
-                                string instrumentModelNumber = myFormattedIO488.ReadString();
+                                string idn = myFormattedIO488.ReadString();
 
                                 // Send the *opt? query to find what options are installed on this source, options might be needed
                                 // to tell if a source meets the hardware-related requirements of a test 
                                 myFormattedIO488.WriteString("*opt?", true);
                                 string options = myFormattedIO488.ReadString();
-                                CompatibleSource source = ApprovedSource(instrumentModelNumber, idn[i], autoVisaSession.HardwareInterfaceType, options);
+                                CompatibleSource source = ApprovedSource(idn, resourceNames[i], autoVisaSession.HardwareInterfaceType, options);
                                 if (source != null)
-                                    foundSourcesHt.Add(idn[i], source);
+                                    foundSourcesHt.Add(resourceNames[i], source);
                         }
                     }
                     catch
@@ -305,8 +302,6 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
             string[] tokens = idn.Split(',');
             if (tokens.Length != 0)
             {
-                string Model = tokens[1].Trim();
-
                 for (int i = 0; i < m_AllCompatibleSources.Length; ++i)
                 {
                     // Make sure that the manufacturer is the same by finding the manufacturer name in the string returned by
@@ -331,8 +326,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                         }
 
                         VisaInterfaceType[] interfaces = {visaInterface};
-                        CompatibleSource tempSource = new CompatibleSource(m_AllCompatibleSources[i].Manufacturer, m_AllCompatibleSources[i].Model, m_AllCompatibleSources[i].SourceType,interfaces, visaAddress, serialNumber, options);
-                        return tempSource;
+                        return new CompatibleSource(m_AllCompatibleSources[i].Manufacturer, m_AllCompatibleSources[i].Model, m_AllCompatibleSources[i].SourceType,interfaces, visaAddress, serialNumber, options);
                     }
                 }
             }
@@ -347,9 +341,8 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(SourceInfo[]));
                 xmlSerializer.Serialize(writer, sources);
             }
-            catch (Exception e)
+            catch
             {
-                String s = e.Message;
             }
             finally
             {
