@@ -218,7 +218,7 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
 					}
 
 					m_SourceDIO.WriteString("*OPC?", true);
-					double operationComplete = (double)m_SourceDIO.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
+					m_SourceDIO.ReadNumber(IEEEASCIIType.ASCIIType_R8, true);
 					address = m_SourceDIO.IO.ResourceName;
 				}
 				catch
@@ -337,18 +337,18 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
 			{
 				string[] parameters = SourceInfoParameterTable[sourceIndex].Split(',');
 
-				if (parameters[0] == m_SourceInfo.Model)
+				if (parameters[(int)SourceInfoParameterIndex.Model] == m_SourceInfo.Model)
 				{
-					m_SetupRetraceOff	=	Boolean.Parse(parameters[1]);
-					m_RetraceAbort		=	Boolean.Parse(parameters[2]);
-					m_RetraceTSW		=	Boolean.Parse(parameters[3]);
-					m_RetraceTSWError	=	Boolean.Parse(parameters[4]);
-					m_UseStatusReg		=	Boolean.Parse(parameters[5]);
-					m_EXTSettleTimePerPointSecs	= Double.Parse(parameters[6], CultureInfo.InvariantCulture);
-					m_SWSettleTimePerPointSecs	= Double.Parse(parameters[7], CultureInfo.InvariantCulture);
-					m_MechAttenHoldThreshold	= Double.Parse(parameters[8], CultureInfo.InvariantCulture);
-					m_SupportsSuppressStatus	= Boolean.Parse(parameters[9]);
-                    m_SupportsNoPreset          = Boolean.Parse(parameters[10]);
+					m_SetupRetraceOff	=	Boolean.Parse(parameters[(int)SourceInfoParameterIndex.SetupRetraceOff]);
+					m_RetraceAbort		=	Boolean.Parse(parameters[(int)SourceInfoParameterIndex.RetraceAbort]);
+					m_RetraceTSW		=	Boolean.Parse(parameters[(int)SourceInfoParameterIndex.RetraceTSW]);
+					m_RetraceTSWError	=	Boolean.Parse(parameters[(int)SourceInfoParameterIndex.RetraceTSWError]);
+					m_UseStatusReg		=	Boolean.Parse(parameters[(int)SourceInfoParameterIndex.UseStatusReg]);
+					m_EXTSettleTimePerPointSecs	= Double.Parse(parameters[(int)SourceInfoParameterIndex.EXTSettleTimePerPointSecs], CultureInfo.InvariantCulture);
+					m_SWSettleTimePerPointSecs	= Double.Parse(parameters[(int)SourceInfoParameterIndex.SWSettleTimePerPointSecs], CultureInfo.InvariantCulture);
+					m_MechAttenHoldThreshold	= Double.Parse(parameters[(int)SourceInfoParameterIndex.MechAttenHoldThreshold], CultureInfo.InvariantCulture);
+					m_SupportsSuppressStatus	= Boolean.Parse(parameters[(int)SourceInfoParameterIndex.SupportsSuppressStatus]);
+                    m_SupportsNoPreset          = Boolean.Parse(parameters[(int)SourceInfoParameterIndex.SupportsNoPreset]);
 
 					// Fix for SAPHYS00012369 - Large Mech atten step settling times when in SDR - Start
 					// set AltenateTriggerSetupRequired to true for following sources
@@ -375,19 +375,19 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
 			for (int sourceIndex = 0; sourceIndex < SourceInfoParameterTable.Length; sourceIndex++)
 			{
 				string[] parameters = SourceInfoParameterTable[sourceIndex].Split(',');
-				if (parameters[0]==sourceInfo.Model)
+				if (parameters[(int)SourceInfoParameterIndex.Model]==sourceInfo.Model)
 				{
 					if (triggerSource==SourceTriggerSource.None)
 					{
-						settleTimePerPointSecs =  Double.Parse(parameters[7], CultureInfo.InvariantCulture);
+						settleTimePerPointSecs =  Double.Parse(parameters[(int)SourceInfoParameterIndex.SWSettleTimePerPointSecs], CultureInfo.InvariantCulture);
 					}
 					else
 					{
-						settleTimePerPointSecs =  Double.Parse(parameters[6], CultureInfo.InvariantCulture);
+						settleTimePerPointSecs =  Double.Parse(parameters[(int)SourceInfoParameterIndex.EXTSettleTimePerPointSecs], CultureInfo.InvariantCulture);
 					}
 
 					// Add a fudge factor of 4.5ms if the source has software suppress status time, and no UNZ option
-					if ((sourceInfo.Options != null) && (Boolean.Parse(parameters[9]) == true) && (!sourceInfo.Options.Contains("UNZ")))
+					if ((sourceInfo.Options != null) && (Boolean.Parse(parameters[(int)SourceInfoParameterIndex.SupportsSuppressStatus]) == true) && (!sourceInfo.Options.Contains("UNZ")))
 					{
 						settleTimePerPointSecs += sm_NonUNZExtraSettlingInSecs;
 					}
@@ -407,9 +407,9 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
 			{
 				string[] parameters = SourceInfoParameterTable[sourceIndex].Split(',');
 
-				if (parameters[0]==sourceInfo.Model)
+				if (parameters[(int)SourceInfoParameterIndex.Model]==sourceInfo.Model)
 				{
-					mechAttenHoldThreshold =  Double.Parse(parameters[8], CultureInfo.InvariantCulture);
+					mechAttenHoldThreshold =  Double.Parse(parameters[(int)SourceInfoParameterIndex.MechAttenHoldThreshold], CultureInfo.InvariantCulture);
 					break;
 				}
 			}
