@@ -70,19 +70,19 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
             try
             {
                     //call VISA function
-                int sess = 0;
-                int vi = 0;
-                visa32.viOpenDefaultRM( out sess );
-                visa32.viOpen( sess, address, 0, 0, out vi );
+                int defaultResourceManager = 0;
+                int session = 0;
+                visa32.viOpenDefaultRM( out defaultResourceManager );
+                visa32.viOpen( defaultResourceManager, address, 0, 0, out session );
                 //call VISA function
                 try
                 {
-                    visa32.viGpibControlREN( vi, 6 );
+                    visa32.viGpibControlREN( session, visa32.VI_GPIB_REN_ADDRESS_GTL );
                 }
                 finally
                 {
-                    visa32.viClose( vi );
-                    visa32.viClose( sess );
+                    visa32.viClose( session );
+                    visa32.viClose( defaultResourceManager );
                 }
             }
             catch ( Exception e )
@@ -478,7 +478,6 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
             int sleeptime = 1;
             CodeTimer waitTimer = new CodeTimer();
             waitTimer.Start();
-            string hexBits = bits.ToString( "x2" ) + ", " + bitsState.ToString( "x2" );
 
             while ( true )
             {
@@ -513,7 +512,6 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
             int sleeptime = 1;
             CodeTimer waitTimer = new CodeTimer();
             waitTimer.Start();
-            string hexBits = bits.ToString( "x2" ) + ", " + bitsState.ToString( "x2" );
 
             while ( true )
             {
