@@ -331,30 +331,30 @@ namespace Agilent.SAPhysics.ExternalSourceDriver
 
                 // Setup frequency list
                 m_SourceDIO.WriteString("FREQ:MODE LIST");
-                string str = string.Empty;
+                string freqString = string.Empty;
                 for (int i = 0; i < m_SetupListSweepData.Frequency.Length; i++)
                 {
-                    str += m_SetupListSweepData.Frequency[i].ToString(CultureInfo.InvariantCulture);
+                    freqString += m_SetupListSweepData.Frequency[i].ToString(CultureInfo.InvariantCulture);
                     if (i < m_SetupListSweepData.Frequency.Length - 1)
                     {
-                        str += @",";
+                        freqString += @",";
                     }
                 }
-                m_SourceDIO.WriteString(@"LIST:FREQ " + str);
+                m_SourceDIO.WriteString(@"LIST:FREQ " + freqString);
                 CheckSourceErrorsThrowException("List Sweep Setup setting frequency list");
 
                 // Setup amplitude list
                 m_SourceDIO.WriteString("POW:MODE LIST");
-                string str2 = string.Empty;
+                string powerString = string.Empty;
                 for (int j = 0; j < m_SetupListSweepData.Amplitude.Length; j++)
                 {
-                    str2 += m_SetupListSweepData.Amplitude[j].ToString(CultureInfo.InvariantCulture);
+                    powerString += m_SetupListSweepData.Amplitude[j].ToString(CultureInfo.InvariantCulture);
                     if (j < m_SetupListSweepData.Amplitude.Length - 1)
                     {
-                        str2 += @",";
+                        powerString += @",";
                     }
                 }
-                m_SourceDIO.WriteString(@"LIST:POW " + str2);
+                m_SourceDIO.WriteString(@"LIST:POW " + powerString);
                 CheckSourceErrorsThrowException("List Sweep Setup setting amplitude list");
 
                 // set up for mechanical att hold
